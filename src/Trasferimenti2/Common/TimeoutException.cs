@@ -1,0 +1,9 @@
+using System;
+
+namespace Trasferimenti2.Common {
+
+	public class TimeoutException : Exception {
+	  public TimeoutException() {}
+	}
+
+}
