@@ -286,7 +286,7 @@ namespace Trasferimenti2.Common {
 			}
 		}
 
-		public int _CommandLength {get{return 10;}}
+		public int _CommandLength {get{return 11;}}
 		public char _CommandPad {get{return '_';}}
 		public char _SepToSend {get {return '\n';}}
 		public char[] _CommandSep {get { return new char[2] {'\t',' ' }; } }

@@ -1,0 +1,4 @@
+namespace BalloonCS
+{
+	public delegate void DeActivateEventHandler();
+}
