@@ -703,7 +703,7 @@ namespace Trasferimenti2.Client
 											output = Utils._RiceviFile(nethelp, int.Parse(output), Set.Client._DEST, new ProgressoDelegate(Progresso)) + "\n";
 											Console.WriteLine();
                                         }
-                                        if (header.Cmd != Cmd.blank)
+                                        if (output != null)
                                         {
                                             Gui.Write(output);
                                         }

@@ -260,7 +260,7 @@ namespace Trasferimenti2.Common
 					{
 						try
 						{
-							var val = Convert.ChangeType(valore, fi.FieldType);
+							var val = fi.FieldType.IsEnum ? Enum.Parse(fi.FieldType, valore) : Convert.ChangeType(valore, fi.FieldType);
 							fi.SetValue(obj, val);
 							ret = fi.Name + " " + val + "\n";
 						}
@@ -583,6 +583,7 @@ namespace Trasferimenti2.Common
 		{
 			string user = null;
 			string dbpath = null;
+			Exception errore = null;
 			public PrepDB(string User, NetHelper cli, out string DBpath)
 			{
 				user = User;
@@ -599,6 +600,7 @@ namespace Trasferimenti2.Common
 
 				// the thread ended up...
 				DBpath = dbpath;
+				if (errore != null) throw errore;
 			}
 			void PreparaDBstart()
 			{
@@ -660,7 +662,7 @@ namespace Trasferimenti2.Common
 					}
 					catch { }
 					dbpath = null;
-					throw e;
+					errore = e;
 				}
 
 			}

@@ -14,7 +14,7 @@ namespace Trasferimenti2.Common
 
 			foreach (FieldInfo fld in i) {
 				if (fld.ReflectedType.IsSerializable && (fld.Attributes & FieldAttributes.NotSerialized) == 0) {
-					info.AddValue(fld.Name, fld.GetValue(this));
+					info.AddValue(fld.Name, fld.FieldType.IsEnum ? fld.GetValue(this).ToString() : fld.GetValue(this));
 				}
 			}
 
@@ -31,7 +31,7 @@ namespace Trasferimenti2.Common
 				fi = GetType().GetField(curr.Name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic);
 				try {
 					if (fi != null) {
-						fi.SetValue(this, info.GetValue(curr.Name, fi.FieldType));
+						fi.SetValue(this, fi.FieldType.IsEnum ? Enum.Parse(fi.FieldType, info.GetString(curr.Name)) : info.GetValue(curr.Name, fi.FieldType));
 					}
 				}
 				catch{;}

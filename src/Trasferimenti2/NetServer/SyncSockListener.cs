@@ -46,6 +46,7 @@ namespace Trasferimenti2.NetServer {
 			closing=true;
 			//Stop and close client task
 			ContinueProcessing = false;
+			listener.Stop();
 			Listener_Thread.Abort();
 			ClientTask.Stop();
 		}
@@ -102,6 +103,7 @@ namespace Trasferimenti2.NetServer {
 
 			ClientTask.Stop();
 
+			listener.Stop();
 			Listener_Thread.Abort();
 
 			ClientTask.Stop();

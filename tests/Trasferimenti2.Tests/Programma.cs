@@ -1,0 +1,75 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using Trasferimenti2.Common;
+
+namespace Trasferimenti2.Tests
+{
+	/// <summary>
+	/// Avvia Trasferimenti2.exe sotto mono come lo avvia l'utente, dalla cartella del programma.
+	/// </summary>
+	class Programma : IDisposable
+	{
+		public readonly Process P;
+		readonly System.Text.StringBuilder output = new System.Text.StringBuilder();
+
+		public Programma(params string[] args)
+		{
+			ProcessStartInfo si = new ProcessStartInfo("mono", "Trasferimenti2.exe " + string.Join(" ", args));
+			si.WorkingDirectory = Settings.All._Exe_Dir;
+			si.EnvironmentVariables["ODBCSYSINI"] = Settings.All._Exe_Dir;
+			si.UseShellExecute = false;
+			si.RedirectStandardInput = si.RedirectStandardOutput = si.RedirectStandardError = true;
+			P = Process.Start(si);
+			P.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+			P.ErrorDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+			P.BeginOutputReadLine();
+			P.BeginErrorReadLine();
+		}
+
+		public string Output { get { lock (output) return output.ToString(); } }
+
+		/// <summary>
+		/// Scrive le righe sullo standard input, lo chiude e attende la fine; restituisce l'output.
+		/// </summary>
+		public static string Esegui(string input, params string[] args)
+		{
+			using (Programma p = new Programma(args))
+			{
+				p.P.StandardInput.Write(input);
+				p.P.StandardInput.Close();
+				if (!p.P.WaitForExit(60000))
+					throw new System.TimeoutException(p.Output);
+				p.P.WaitForExit();
+				return p.Output;
+			}
+		}
+
+		/// <summary>
+		/// Avvia un server sulla porta, con le impostazioni salvate cancellate se richiesto.
+		/// </summary>
+		public static Programma Server(int porta, bool nuovo)
+		{
+			if (nuovo)
+				File.Delete(Settings.Server.SettingsFile);
+			Programma s = new Programma("-server", "-port", porta.ToString());
+			for (int i = 0; i < 100 && !s.Output.Contains("Waiting for a connection"); i++)
+				Thread.Sleep(100);
+			return s;
+		}
+
+		/// <summary>
+		/// Le tre pressioni di Invio del server: sospende, riprende, ferma.
+		/// </summary>
+		public void Dispose()
+		{
+			if (!P.HasExited)
+			{
+				try { P.StandardInput.Write("\n\n\n"); P.StandardInput.Flush(); } catch { }
+				if (!P.WaitForExit(15000))
+					P.Kill();
+			}
+		}
+	}
+}
