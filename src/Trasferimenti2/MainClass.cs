@@ -53,6 +53,22 @@ namespace Trasferimenti2
 		[DllImportAttribute("User32.dll")]
 		private static extern bool IsIconic(IntPtr hWnd);
 
+		/// <summary>
+		/// Nome del programma di un processo: sotto Mono gli altri processi hanno il nome del runtime,
+		/// e il programma e' il primo .exe della loro riga di comando.
+		/// </summary>
+		private static string NomeProgramma(Process p)
+		{
+			try
+			{
+				foreach (string a in File.ReadAllText("/proc/" + p.Id + "/cmdline").Split('\0'))
+					if (a.EndsWith(".exe"))
+						return Path.GetFileNameWithoutExtension(a);
+			}
+			catch { }
+			return p.ProcessName;
+		}
+
 		#endregion ----------------------------------------------------
 
 		/// <summary>
@@ -215,7 +231,7 @@ namespace Trasferimenti2
                     #region Meccanismo di gestione di una sola istanza per volta
 
                     string proc = Process.GetCurrentProcess().ProcessName;
-                    Process[] pl = Process.GetProcessesByName(proc);
+                    Process[] pl = Array.FindAll(Process.GetProcesses(), p => NomeProgramma(p) == proc);
 
                     if (pl.Length > 1)
                     {

@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using Trasferimenti2.Common;
 using Xunit;
 
@@ -55,6 +57,31 @@ namespace Trasferimenti2.Tests
 
 			Assert.Equal(0, Main(out output, "-uninstall"));
 			Assert.False(File.Exists(file));
+		}
+
+		[Fact]
+		public void Finestra_AnnullaOSedeVuotaEsce_SecondoAvvioLasciaIlPrimo()
+		{
+			File.Delete(Settings.Client.SettingsFile);
+			foreach (string tasto in new string[] { "Escape", "Return" })
+				using (Programma p = new Programma("-winclient"))
+				{
+					Thread.Sleep(3000);
+					Process.Start("xdotool", "key " + tasto).WaitForExit();
+					Assert.True(p.P.WaitForExit(10000));
+				}
+
+			using (Programma primo = new Programma("-winclient"))
+			{
+				Thread.Sleep(3000);
+				using (Programma secondo = new Programma("-winclient"))
+				{
+					Assert.True(secondo.P.WaitForExit(10000));
+					Assert.Equal(1, secondo.P.ExitCode);
+				}
+				Assert.False(primo.P.HasExited);
+				primo.P.Kill();
+			}
 		}
 	}
 }

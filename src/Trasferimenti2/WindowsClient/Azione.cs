@@ -39,14 +39,13 @@ namespace Trasferimenti2.WindowsClient
 		/// </summary>
 		private void InitializeComponent() {
 			this.btnStart = new System.Windows.Forms.Button();
-			this.richAzione = new System.Windows.Forms.RichTextBox();
+			this.richAzione = new TestoAzione();
 			this.btnUscita = new System.Windows.Forms.Button();
 			this.progressBarAzione = new System.Windows.Forms.ProgressBar();
 			this.SuspendLayout();
 			// 
 			// btnStart
 			// 
-			this.btnStart.DialogResult = System.Windows.Forms.DialogResult.Cancel;
 			this.btnStart.Location = new System.Drawing.Point(424, 320);
 			this.btnStart.Name = "btnStart";
 			this.btnStart.Size = new System.Drawing.Size(56, 24);
@@ -104,6 +103,19 @@ namespace Trasferimenti2.WindowsClient
 		}
 
 		/// <summary>
+		/// Il testo scritto dal thread del trasferimento passa dal thread della form, che lo disegna.
+		/// </summary>
+		class TestoAzione : System.Windows.Forms.RichTextBox {
+			public override string Text {
+				get { return base.Text; }
+				set {
+					if (InvokeRequired) Invoke(new MethodInvoker(delegate { base.Text = value; }));
+					else base.Text = value;
+				}
+			}
+		}
+
+		/// <summary>
 		/// Uscita dalla form
 		/// </summary>
 		private void BtnUscitaClick(object sender, System.EventArgs e) {
@@ -153,8 +165,7 @@ namespace Trasferimenti2.WindowsClient
 		/// Start/Stop
 		/// </summary>
 		private void BtnStartClick(object sender, System.EventArgs e) {
-			// Button.OnClick copies btnStart's DialogResult of Cancel to the form before Click
-			// runs. Resetting it to None keeps the modal dialog open.
+			// btnStart has no DialogResult of its own, so the modal dialog stays open.
 			DialogResult	= DialogResult.None;
 			if (((Button)sender).Text == "Start") {
 				#region Start
