@@ -92,6 +92,7 @@ namespace Trasferimenti2.Tests
 			{
 				Admin(11613, DatabaseTests.Configura + "rset BaseDestDir\n" + dir + "\nquit\n");
 				Assert.Contains("specificare la password", Programma.Esegui("", "-send", file, "-host", "localhost", "-port", "11613", "-user", "sede1"));
+				Assert.Contains("specificare l'utente", Programma.Esegui("", "-send", file, "-host", "localhost", "-port", "11613", "-pass", "pw"));
 				for (int i = 0; i < 4; i++)
 				{
 					Assert.Contains("Login riuscito", Programma.Esegui("", "-send", file, "-host", "localhost", "-port", "11613", "-user", "sede1", "-pass", "pw"));
