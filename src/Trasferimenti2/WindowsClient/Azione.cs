@@ -103,15 +103,16 @@ namespace Trasferimenti2.WindowsClient
 		}
 
 		/// <summary>
-		/// Il testo scritto dal thread del trasferimento passa dal thread della form, che lo disegna.
+		/// Il testo e' scritto dal thread del trasferimento e disegnato da quello della form:
+		/// le due cose non si sovrappongono.
 		/// </summary>
 		class TestoAzione : System.Windows.Forms.RichTextBox {
 			public override string Text {
-				get { return base.Text; }
-				set {
-					if (InvokeRequired) Invoke(new MethodInvoker(delegate { base.Text = value; }));
-					else base.Text = value;
-				}
+				get { lock (this) return base.Text; }
+				set { lock (this) base.Text = value; }
+			}
+			protected override void WndProc(ref Message m) {
+				lock (this) base.WndProc(ref m);
 			}
 		}
 
