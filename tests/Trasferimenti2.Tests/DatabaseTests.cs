@@ -6,13 +6,6 @@ namespace Trasferimenti2.Tests
 {
 	public class DatabaseTests
 	{
-		const string Admin = "-host localhost -port {0} -user admin -pass \"\"";
-
-		internal static string[] Args(string formato, int porta)
-		{
-			return string.Format(formato, porta).Split(' ');
-		}
-
 		/// <summary>
 		/// Un utente sede1 del gruppo1, il cui tipo1 crea una tabella e vi scrive una riga.
 		/// </summary>
@@ -28,8 +21,8 @@ namespace Trasferimenti2.Tests
 			string dest = Path.GetTempFileName(), dest2 = Path.GetTempFileName();
 			using (Programma.Server(11601, true))
 			{
-				Programma.Esegui(Configura + "rsave\nquit\n", Args("-console " + Admin, 11601));
-				string o = Programma.Esegui("dbget " + dest + "\nquit\n", Args("-console -host localhost -port {0} -user sede1 -pass pw", 11601));
+				Programma.Admin(11601, Configura + "rsave\nquit\n");
+				string o = Programma.Esegui("dbget " + dest + "\nquit\n", Programma.Console(11601, "sede1", "pw"));
 				Assert.Contains("success", o);
 			}
 			Assert.Contains("sede1", File.ReadAllText(dest));
@@ -47,10 +40,10 @@ namespace Trasferimenti2.Tests
 		{
 			using (Programma s = Programma.Server(11602, true))
 			{
-				Programma.Esegui(Configura.Replace("CREATE TABLE", "CREATE TABLA") + "quit\n", Args("-console " + Admin, 11602));
-				string o = Programma.Esegui("dbget /tmp/nessuno.mdb\n", Args("-console -host localhost -port {0} -user sede1 -pass pw", 11602));
+				Programma.Admin(11602, Configura.Replace("CREATE TABLE", "CREATE TABLA") + "quit\n");
+				string o = Programma.Esegui("dbget /tmp/nessuno.mdb\n", Programma.Console(11602, "sede1", "pw"));
 				Assert.Contains("OdbcException", o);
-				Assert.Contains("Login riuscito", Programma.Esegui("quit\n", Args("-console " + Admin, 11602)));
+				Assert.Contains("Login riuscito", Programma.Admin(11602, "quit\n"));
 				Assert.False(s.P.HasExited);
 			}
 		}

@@ -47,6 +47,22 @@ namespace Trasferimenti2.Tests
 		}
 
 		/// <summary>
+		/// Gli argomenti di -console verso il server su questa macchina.
+		/// </summary>
+		public static string[] Console(int porta, string utente, string pass)
+		{
+			return new string[] { "-console", "-host", "localhost", "-port", porta.ToString(), "-user", utente, "-pass", pass };
+		}
+
+		/// <summary>
+		/// Una sessione della console come admin (password vuota); restituisce l'output.
+		/// </summary>
+		public static string Admin(int porta, string input)
+		{
+			return Esegui(input, Console(porta, "admin", "\"\""));
+		}
+
+		/// <summary>
 		/// Avvia un server sulla porta, con le impostazioni salvate cancellate se richiesto.
 		/// </summary>
 		public static Programma Server(int porta, bool nuovo)

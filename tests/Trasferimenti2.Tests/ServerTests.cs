@@ -10,10 +10,8 @@ namespace Trasferimenti2.Tests
 	{
 		static string Console(int porta, string utente, string pass, string input)
 		{
-			return Programma.Esegui(input, DatabaseTests.Args("-console -host localhost -port {0} -user " + utente + " -pass " + pass, porta));
+			return Programma.Esegui(input, Programma.Console(porta, utente, pass));
 		}
-
-		static string Admin(int porta, string input) { return Console(porta, "admin", "\"\"", input); }
 
 		static string Cartella()
 		{
@@ -29,7 +27,7 @@ namespace Trasferimenti2.Tests
 			File.WriteAllText(file, "contenuto del database");
 			using (Programma.Server(11611, true))
 			{
-				string o = Admin(11611, DatabaseTests.Configura +
+				string o = Programma.Admin(11611, DatabaseTests.Configura +
 					"userlist sede1\nconnadd c1\nDriver={SQLite3};Database=x.db\nconnlist\noplist tipo1\ngrouplist gruppo1\n" +
 					"rset BaseDestDir\n" + dir + "\nrsave\nrload\nrset\nrsetall\nlset Timeout\n7000\nlsetall\n" +
 					"rcd " + dir + "\nrdir\nlcd " + dir + "\nldir\nstatus\nblank\n" +
@@ -61,7 +59,7 @@ namespace Trasferimenti2.Tests
 		{
 			using (Programma.Server(11612, true))
 			{
-				Admin(11612, DatabaseTests.Configura + "useractive sede1\nuseractive sede1\npass sede1\nnuova\nnuova\nquit\n");
+				Programma.Admin(11612, DatabaseTests.Configura + "useractive sede1\nuseractive sede1\npass sede1\nnuova\nnuova\nquit\n");
 				Assert.Contains("Login fallito!", Console(11612, "sede1", "pw", "quit\n"));
 				Assert.Contains("Login fallito!", Console(11612, "admin", "sbagliata", ""));
 
@@ -71,10 +69,10 @@ namespace Trasferimenti2.Tests
 				Assert.DoesNotContain("useradd\t", o);
 				Assert.Contains("Comando sconosciuto", o);
 
-				using (Programma utente = new Programma(DatabaseTests.Args("-console -host localhost -port {0} -user sede1 -pass nuova", 11612)))
+				using (Programma utente = new Programma(Programma.Console(11612, "sede1", "nuova")))
 				{
 					Thread.Sleep(3000);
-					o = Admin(11612, "kick 0\nstatus\nuser sede1\nnuova\nblank\nquit\n");
+					o = Programma.Admin(11612, "kick 0\nstatus\nuser sede1\nnuova\nblank\nquit\n");
 					Assert.Contains("sede1> ", o);
 					Assert.DoesNotContain("127.0.0.1 |     2", o);
 					utente.P.StandardInput.WriteLine("help");
@@ -90,7 +88,7 @@ namespace Trasferimenti2.Tests
 			File.WriteAllText(file, "sede1 invia");
 			using (Programma.Server(11613, true))
 			{
-				Admin(11613, DatabaseTests.Configura + "rset BaseDestDir\n" + dir + "\nquit\n");
+				Programma.Admin(11613, DatabaseTests.Configura + "rset BaseDestDir\n" + dir + "\nquit\n");
 				Assert.Contains("specificare la password", Programma.Esegui("", "-send", file, "-host", "localhost", "-port", "11613", "-user", "sede1"));
 				Assert.Contains("specificare l'utente", Programma.Esegui("", "-send", file, "-host", "localhost", "-port", "11613", "-pass", "pw"));
 				for (int i = 0; i < 4; i++)
@@ -110,7 +108,7 @@ namespace Trasferimenti2.Tests
 			{
 				s.P.StandardInput.WriteLine();
 				Thread.Sleep(500);
-				using (Programma c = new Programma(DatabaseTests.Args("-console -host localhost -port {0} -user admin -pass \"\"", 11614)))
+				using (Programma c = new Programma(Programma.Console(11614, "admin", "\"\"")))
 				{
 					c.P.StandardInput.WriteLine("quit");
 					Assert.False(c.P.WaitForExit(3000));
@@ -137,10 +135,10 @@ namespace Trasferimenti2.Tests
 			string pid = File.ReadAllText(lck).Trim();
 			Thread.Sleep(1000);
 
-			Assert.Contains("Login riuscito", Admin(11000, "quit\n"));
+			Assert.Contains("Login riuscito", Programma.Admin(11000, "quit\n"));
 			Process.Start("kill", "-USR1 " + pid).WaitForExit();
 			Thread.Sleep(500);
-			using (Programma c = new Programma(DatabaseTests.Args("-console -host localhost -port {0} -user admin -pass \"\"", 11000)))
+			using (Programma c = new Programma(Programma.Console(11000, "admin", "\"\"")))
 			{
 				c.P.StandardInput.WriteLine("quit");
 				Assert.False(c.P.WaitForExit(3000));

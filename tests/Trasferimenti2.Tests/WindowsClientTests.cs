@@ -23,8 +23,7 @@ namespace Trasferimenti2.Tests
 		{
 			Directory.CreateDirectory(Dir);
 			server = Programma.Server(Porta, true);
-			Programma.Esegui(DatabaseTests.Configura + "rset BaseDestDir\n" + Dir + "\nquit\n",
-				DatabaseTests.Args("-console -host localhost -port {0} -user admin -pass \"\"", Porta));
+			Programma.Admin(Porta, DatabaseTests.Configura + "rset BaseDestDir\n" + Dir + "\nquit\n");
 		}
 
 		public void Dispose()
