@@ -2,8 +2,10 @@
  * Sostituto nativo delle funzioni Windows chiamate dal programma tramite DllImport
  * (ODBCCP32.dll, kernel32.dll, user32.dll), mappate da Mono con le voci dllmap di App.config.
  * SQLConfigDataSource fa su un file SQLite quello che Sql.ElaboraMDB chiede al driver Access;
- * le funzioni di console agiscono sul terminale (termios); quelle delle finestre non fanno nulla.
+ * le funzioni di console agiscono sul terminale (termios), o sul modo che legge WinConsole.Read
+ * quando il terminale lo tiene il driver di console di Mono; quelle delle finestre non fanno nulla.
  */
+#include <stdlib.h>
 #include <string.h>
 #include <stdint.h>
 #include <unistd.h>
@@ -68,11 +70,25 @@ void *GetStdHandle(int n)
 	return (void *)(intptr_t)(-10 - n);
 }
 
+/* Con standard input e output su un terminale e TERM diverso da "dumb", il terminale lo tiene il
+ * driver di console di Mono, che ripete da se' i tasti: il modo resta qui, il terminale com'e'. */
+static unsigned int modo = ENABLE_LINE_INPUT | ENABLE_ECHO_INPUT;
+
+static int driver_mono(void)
+{
+	const char *term = getenv("TERM");
+	return isatty(0) && isatty(1) && !(term && strcmp(term, "dumb") == 0);
+}
+
 int GetConsoleMode(void *handle, unsigned int *mode)
 {
 	struct termios t;
 	if (tcgetattr((int)(intptr_t)handle, &t) != 0)
 		return 0;
+	if (driver_mono()) {
+		*mode = modo;
+		return 1;
+	}
 	*mode = ((t.c_lflag & ICANON) ? ENABLE_LINE_INPUT : 0) | ((t.c_lflag & ECHO) ? ENABLE_ECHO_INPUT : 0);
 	return 1;
 }
@@ -82,6 +98,10 @@ int SetConsoleMode(void *handle, unsigned int mode)
 	struct termios t;
 	if (tcgetattr((int)(intptr_t)handle, &t) != 0)
 		return 0;
+	if (driver_mono()) {
+		modo = mode;
+		return 1;
+	}
 	t.c_lflag = (t.c_lflag & ~(ICANON | ECHO)) | ((mode & ENABLE_LINE_INPUT) ? ICANON : 0) | ((mode & ENABLE_ECHO_INPUT) ? ECHO : 0);
 	return tcsetattr((int)(intptr_t)handle, TCSANOW, &t) == 0;
 }

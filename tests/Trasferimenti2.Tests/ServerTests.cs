@@ -81,6 +81,48 @@ namespace Trasferimenti2.Tests
 			}
 		}
 
+		/// <summary>
+		/// Un comando al server tmux dei test; restituisce il suo output.
+		/// </summary>
+		static string Tmux(string args)
+		{
+			ProcessStartInfo si = new ProcessStartInfo("tmux", "-L trasferimenti2-test " + args);
+			si.UseShellExecute = false;
+			si.RedirectStandardOutput = true;
+			using (Process p = Process.Start(si))
+			{
+				string o = p.StandardOutput.ReadToEnd();
+				p.WaitForExit();
+				return o;
+			}
+		}
+
+		static string Schermo(string atteso)
+		{
+			string o = "";
+			for (int i = 0; i < 100 && !o.Contains(atteso); i++, Thread.Sleep(100))
+				o = Tmux("capture-pane -p -t t");
+			return o;
+		}
+
+		[Fact]
+		public void Console_InUnTerminale_PasswordNascostaEComandiComeBattuti()
+		{
+			using (Programma.Server(11615, true))
+			{
+				Programma.Admin(11615, DatabaseTests.Configura + "quit\n");
+				Tmux("new-session -d -s t -x 100 -y 40 -c " + Settings.All._Exe_Dir + " 'mono Trasferimenti2.exe -console -host localhost -port 11615 -user sede1; sleep 60'");
+				Schermo("password:");
+				Tmux("send-keys -t t pw Enter");
+				Schermo("sede1>");
+				Tmux("send-keys -t t lset Enter");
+				string o = Schermo("Timeout");
+				Tmux("kill-server");
+				Assert.Contains("Digitare la password: **\n", o);
+				Assert.Contains("Timeout   * 5000", o);
+			}
+		}
+
 		[Fact]
 		public void Send_Batch_EPostiLiberatiOltreMaxConnPerAddr()
 		{
