@@ -27,7 +27,7 @@ namespace Org.Mentalis.Security.Certificates
 namespace Org.Mentalis.Security.Ssl
 {
 	[Flags]
-	public enum SecureProtocol { None = 0, Ssl3 = 1, Tls1 = 2 }
+	public enum SecureProtocol { None = 0, Tls1 = 2 }
 
 	public enum ConnectionEnd { Client, Server }
 

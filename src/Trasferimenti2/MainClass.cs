@@ -54,19 +54,21 @@ namespace Trasferimenti2
 		private static extern bool IsIconic(IntPtr hWnd);
 
 		/// <summary>
-		/// Nome del programma di un processo: sotto Mono gli altri processi hanno il nome del runtime,
-		/// e il programma e' il primo .exe della loro riga di comando.
+		/// Vero se il processo e' una finestra del programma proc: sotto Mono gli altri processi hanno
+		/// il nome del runtime, e il programma e' il primo .exe della loro riga di comando, senza
+		/// argomenti o con -winclient (un server, una console o il servizio dello stesso programma no).
 		/// </summary>
-		private static string NomeProgramma(Process p)
+		private static bool Finestra(Process p, string proc)
 		{
 			try
 			{
-				foreach (string a in File.ReadAllText("/proc/" + p.Id + "/cmdline").Split('\0'))
-					if (a.EndsWith(".exe"))
-						return Path.GetFileNameWithoutExtension(a);
+				string[] a = File.ReadAllText("/proc/" + p.Id + "/cmdline").Split('\0');
+				for (int i = 0; i < a.Length; i++)
+					if (a[i].EndsWith(".exe"))
+						return Path.GetFileNameWithoutExtension(a[i]) == proc && (a[i + 1] == "" || confronta(a[i + 1], Args.winclient));
 			}
 			catch { }
-			return p.ProcessName;
+			return p.ProcessName == proc;
 		}
 
 		#endregion ----------------------------------------------------
@@ -231,7 +233,7 @@ namespace Trasferimenti2
                     #region Meccanismo di gestione di una sola istanza per volta
 
                     string proc = Process.GetCurrentProcess().ProcessName;
-                    Process[] pl = Array.FindAll(Process.GetProcesses(), p => NomeProgramma(p) == proc);
+                    Process[] pl = Array.FindAll(Process.GetProcesses(), p => Finestra(p, proc));
 
                     if (pl.Length > 1)
                     {
@@ -283,8 +285,9 @@ namespace Trasferimenti2
 
                 return 0;
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Common.Debug.PrintMsg(e);
                 return 1;
             }
 		}

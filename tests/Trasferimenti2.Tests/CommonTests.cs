@@ -33,6 +33,7 @@ namespace Trasferimenti2.Tests
 			Hashtable vars = new Hashtable();
 			vars["USER"] = "sede1";
 			Assert.Equal("sede1 20", Utils._ParseVar("%USER% %MATH_(2+3)*4%", vars));
+			Assert.Equal("2 6", Utils._ParseVar("%MATH_1+1% %MATH_2*3%", vars));
 		}
 
 		[Fact]
@@ -78,6 +79,11 @@ namespace Trasferimenti2.Tests
 			NetHelper client;
 			Utils.ClientConnect("localhost", port, out client);
 			t.Join();
+
+			// la porta occupata: Start fallisce e il listener resta inattivo
+			SecureTcpListenerEx occupato = new SecureTcpListenerEx(IPAddress.Loopback, port, opt);
+			Assert.ThrowsAny<System.Net.Sockets.SocketException>(() => occupato.Start());
+			Assert.Null(occupato._Server);
 			listener.Stop();
 
 			client._Invia(new Header(Command.lput, Response.cont), dati, 0, dati.Length);

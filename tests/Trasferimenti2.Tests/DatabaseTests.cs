@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using Trasferimenti2.Common;
 using Xunit;
@@ -58,6 +59,15 @@ namespace Trasferimenti2.Tests
 			Assert.True(Sql.ElaboraMDB(db, Sql.MdbOperation.REPAIR_DB));
 			Assert.True(Sql.ElaboraMDB(db, Sql.MdbOperation.COMPACT_DB));
 			Assert.True(Sql.ElaboraMDB(db, Sql.MdbOperation.REPAIR_DB));
+
+			// un database rovinato a meta': la compressione fallisce e lo lascia com'e'
+			Environment.SetEnvironmentVariable("ODBCSYSINI", Settings.All._Exe_Dir);
+			Sql.OdbcNonQuery(null, new string[] { "CREATE TABLE t (a TEXT)", "INSERT INTO t VALUES (hex(zeroblob(10000)))" }, null, null, db);
+			byte[] rovinato = File.ReadAllBytes(db);
+			for (int i = 3 * 4096; i < 4 * 4096; i++) rovinato[i] = 0xAB;
+			File.WriteAllBytes(db, rovinato);
+			Assert.False(Sql.ElaboraMDB(db, Sql.MdbOperation.COMPACT_DB));
+			Assert.Equal(rovinato, File.ReadAllBytes(db));
 
 			File.WriteAllText(db, "non sono un database, solo testo qualunque per riempire la prima pagina");
 			Assert.False(Sql.ElaboraMDB(db, Sql.MdbOperation.REPAIR_DB));

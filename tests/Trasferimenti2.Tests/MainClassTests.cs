@@ -60,7 +60,7 @@ namespace Trasferimenti2.Tests
 		}
 
 		[Fact]
-		public void Finestra_AnnullaOSedeVuotaEsce_SecondoAvvioLasciaIlPrimo()
+		public void Finestra_AnnullaOSedeVuotaEsce_SecondoAvvioLasciaIlPrimo_IlServerNonConta()
 		{
 			File.Delete(Settings.Client.SettingsFile);
 			foreach (string tasto in new string[] { "Escape", "Return" })
@@ -71,6 +71,7 @@ namespace Trasferimenti2.Tests
 					Assert.True(p.P.WaitForExit(10000));
 				}
 
+			using (Programma.Server(11631, false))
 			using (Programma primo = new Programma("-winclient"))
 			{
 				Thread.Sleep(3000);

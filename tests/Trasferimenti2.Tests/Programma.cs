@@ -76,13 +76,27 @@ namespace Trasferimenti2.Tests
 		}
 
 		/// <summary>
-		/// Le tre pressioni di Invio del server: sospende, riprende, ferma.
+		/// Una sessione admin aperta che lascia al server una sola connessione per indirizzo, la
+		/// sua: chi si collega dopo viene chiuso durante il login.
+		/// </summary>
+		public static Programma SolaConnessione(int porta)
+		{
+			Programma p = new Programma(Console(porta, "admin", "\"\""));
+			p.P.StandardInput.Write("rset MaxConnPerAddr\n1\n");
+			for (int i = 0; i < 100 && !p.Output.Contains("MaxConnPerAddr 1"); i++)
+				Thread.Sleep(100);
+			return p;
+		}
+
+		/// <summary>
+		/// Le tre pressioni di Invio del server (sospende, riprende, ferma), poi la fine dello
+		/// standard input, che chiude una console.
 		/// </summary>
 		public void Dispose()
 		{
 			if (!P.HasExited)
 			{
-				try { P.StandardInput.Write("\n\n\n"); P.StandardInput.Flush(); } catch { }
+				try { P.StandardInput.Write("\n\n\n"); P.StandardInput.Close(); } catch { }
 				if (!P.WaitForExit(15000))
 					P.Kill();
 			}

@@ -75,9 +75,16 @@ namespace Trasferimenti2.Tests
 					o = Programma.Admin(11612, "kick 0\nstatus\nuser sede1\nnuova\nblank\nquit\n");
 					Assert.Contains("sede1> ", o);
 					Assert.DoesNotContain("127.0.0.1 |     2", o);
+					utente.P.StandardInput.WriteLine("lput " + Settings.All._Exe_FullName);
 					utente.P.StandardInput.WriteLine("help");
 					Assert.True(utente.P.WaitForExit(10000));
+					Assert.DoesNotContain("_InviaFile", utente.Output);
 				}
+
+				// una password lunga quanto _MaxPassChar, battuta o passata con -pass
+				string lunga = new string('n', Settings.All._MaxPassChar);
+				Programma.Admin(11612, "pass sede1\n" + lunga + "\n" + lunga + "\nquit\n");
+				Assert.Contains("Login riuscito", Console(11612, "sede1", lunga, "quit\n"));
 			}
 		}
 
@@ -138,6 +145,8 @@ namespace Trasferimenti2.Tests
 					Assert.Contains("Login riuscito", Programma.Esegui("", "-send", file, "-host", "localhost", "-port", "11613", "-user", "sede1", "-pass", "pw"));
 					Assert.Contains("Login riuscito", Console(11613, "sede1", "pw", "quit\n"));
 				}
+				using (Programma.SolaConnessione(11613))
+					Assert.Contains("Login fallito!", Programma.Esegui("", "-send", file, "-host", "localhost", "-port", "11613", "-user", "sede1", "-pass", "pw"));
 			}
 			Assert.Equal("sede1 invia", File.ReadAllText(Path.Combine(dir, "Sede1", "DaFuori.mdb")));
 			Directory.Delete(dir, true);

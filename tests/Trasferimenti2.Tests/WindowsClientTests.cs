@@ -40,6 +40,8 @@ namespace Trasferimenti2.Tests
 		public WindowsClientTests(ServerFinestra srv)
 		{
 			this.srv = srv;
+			// un controllo toccato fuori dal thread della form fa eccezione
+			Control.CheckForIllegalCrossThreadCalls = true;
 			Settings.Client = new ClientSettings();
 			Settings.Client.Port = ServerFinestra.Porta;
 			Settings.Save(false);
@@ -141,8 +143,9 @@ namespace Trasferimenti2.Tests
 		[Fact]
 		public void Login_SedeEPassword_MostraLUtente()
 		{
-			Assert.Equal(0, Avvia(Rispondi("sede1"), Rispondi("pw"), f => Campo<Label>(f, "lblUser").Text == "sede1"));
-			Assert.Equal("sede1", Settings.Client._USER);
+			Assert.Equal(0, Avvia(Rispondi("sede1"), Rispondi("pw"), f => Campo<Label>(f, "lblUser").Text == "sede1",
+				f => { if (Settings.Client._USER != "sede1") return false; Settings.Client._USER = "sede9"; return true; },
+				f => Campo<Label>(f, "lblUser").Text == "sede9"));
 		}
 
 		[Fact]
@@ -196,6 +199,15 @@ namespace Trasferimenti2.Tests
 
 			Assert.Equal(0, Avvia(Rispondi("sbagliata"), Premi("btnRicevi"), Trasferisci(false, t => esito = t)));
 			Assert.Contains("Login...FALLITO", esito);
+
+			using (Programma.Server(ServerFinestra.Porta + 1, false))
+			using (Programma.SolaConnessione(ServerFinestra.Porta + 1))
+			{
+				Settings.Client.Port = ServerFinestra.Porta + 1;
+				Settings.Save(false);
+				Assert.Equal(0, Avvia(Rispondi("pw"), Premi("btnRicevi"), Trasferisci(false, t => esito = t)));
+				Assert.Contains("Login...FALLITO", esito);
+			}
 		}
 
 		[Fact]

@@ -41,9 +41,9 @@ namespace Trasferimenti2.Client
         {
 			string _user = User;
 			// A name that is empty or too long counts as missing. The prompt only appears when no
-			// user was stored earlier; otherwise _user stays as passed in and line 68 still
-			// overwrites the stored name.
+			// user was stored earlier; otherwise the stored name is kept.
 			if (_user == null || _user.Length == 0 || _user.Length > Set.All._MaxUserChar) {
+				_user = Set.Client._USER;
 				if (Set.Client._USER == null) {
 					// Batch mode must never block on the console, so a missing user is an error
 					// instead of a prompt.
@@ -56,19 +56,19 @@ namespace Trasferimenti2.Client
 					int _count_ = 0;
 					while(true) {
 						_ch_ = Gui.Read();
-						// The count is incremented only when the newline test fails, so it counts
-						// typed characters. The loop stops at _MaxUserChar-1 characters or at a
-						// newline, whichever comes first.
-						if(_ch_ == (int)Environment.NewLine[0] || (++_count_) >= Set.All._MaxUserChar) {
+						// The loop stops at a newline. Characters past _MaxUserChar are read but
+						// not kept, so they do not reach the next prompt.
+						if(_ch_ == (int)Environment.NewLine[0]) {
 							// Consumes the rest of the newline sequence, e.g. the '\n' after '\r'
 							// on Windows, so the next prompt does not start with a stray
-							// character. This also runs after a cut at the length limit and then
-							// reads characters the user typed.
+							// character.
 							for(int i=1;i<Environment.NewLine.Length;i++) {
 								Gui.Read();
 							}
 							break;
 						}
+						if((++_count_) > Set.All._MaxUserChar)
+							continue;
 						_user += (char)_ch_;
 					}
 				}
@@ -97,10 +97,10 @@ namespace Trasferimenti2.Client
 				if(_ch_ == (int)Environment.NewLine[0])
 					break;
 				// The count is checked before the character is appended. With a limit of N, at
-				// most N-1 characters are kept, and the key that reaches the limit is dropped. The
-				// limit used here is the user-name maximum, not _MaxPassChar.
-				if((++_count_) >= Set.All._MaxUserChar)
-					break;
+				// most N characters are kept, as _PASS keeps them; keys past it are read up to
+				// the newline and dropped.
+				if((++_count_) > Set.All._MaxPassChar)
+					continue;
 				Gui.Write("*");
 				_pass += (char)_ch_;
 			}
@@ -138,7 +138,7 @@ namespace Trasferimenti2.Client
 			int iread = nethelp._Ricevi(out header,out tmpstr);
 			// A zero-byte read means the server sent nothing, and it is treated as a failed login.
 			if(iread == 0)
-				header.Rsp = Rsp.failed;
+				return Rsp.failed;
 			return header.Rsp;
 		}
 
@@ -203,6 +203,7 @@ namespace Trasferimenti2.Client
 						Prog.PrintMsg("Login riuscito");
 					} else {
 						Prog.PrintMsg("Login fallito!");
+						Stop();
 						return;
 					}
 
@@ -247,6 +248,11 @@ namespace Trasferimenti2.Client
                         {
                             Gui.Write(u + "> ");
                             output = Gui.ReadLine();
+                            // la fine dello standard input chiude la sessione come quit
+                            if (output == null)
+                            {
+                                output = Cmd.quit.ToString();
+                            }
                             Utils._ParseInput(output, out _cmd_, out args);
 
                             //Processa la stringa di input
@@ -328,6 +334,7 @@ namespace Trasferimenti2.Client
                                 else
                                 {
                                     Prog.PrintMsg("Login fallito!");
+                                    Stop();
                                     return;
                                 }
                             }
@@ -721,8 +728,7 @@ namespace Trasferimenti2.Client
                         }
                     }
 
-                    // The connection is closed only on a normal exit from the session. The early
-                    // returns after a failed login leave it open.
+                    // The connection is closed at the end of the session, and after a failed login.
                     Stop();
 				} 
 				else if(!nethelp._CanRead) 

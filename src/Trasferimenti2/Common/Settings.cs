@@ -43,8 +43,12 @@ namespace Trasferimenti2.Common {
 			Stream	fs=File.Open(sfile, FileMode.Create);
 			SoapFormatter sf=new  SoapFormatter();
 
-			sf.Serialize(fs,arr);
-			fs.Close();
+			try {
+				sf.Serialize(fs,arr);
+			}
+			finally {
+				fs.Close();
+			}
 		}
 
 		public static void Load(bool Server) {
@@ -64,8 +68,13 @@ namespace Trasferimenti2.Common {
 			
 			SoapFormatter sf=new  SoapFormatter();
 
-			object[] arr=(object[])sf.Deserialize(fs);
-			fs.Close();
+			object[] arr;
+			try {
+				arr=(object[])sf.Deserialize(fs);
+			}
+			finally {
+				fs.Close();
+			}
 
 			All=(AllSettings)arr[1];
 			if (Server)

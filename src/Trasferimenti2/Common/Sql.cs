@@ -49,7 +49,7 @@ namespace Trasferimenti2.Common
             ODBC_REMOVE_SYS_DSN = 6
         }
 
-        private static string[] MDB97Types = new[] { null, null, "BINARY", "YESNO", "CHAR", "DATE", "CURRENCY", "CURRENCY", "DOUBLE", "OLEOBJECT", "INT", "TEXT", "MEMO", "TEXT", "SINGLE", "GUID", null, "SHORT", "MEMO", null, "BYTE", "VARBINARY", "TEXT" };
+        private static string[] MDB97Types = new[] { null, null, "BINARY", "YESNO", "CHAR", "DATE", "CURRENCY", "CURRENCY", "DOUBLE", "OLEOBJECT", "INT", "TEXT", "MEMO", "TEXT", "SINGLE", "GUID", null, "SHORT", "MEMO", null, "BYTE", "VARBINARY", "TEXT", "DATE", "DATE" };
 
         /// <summary>
         /// Effettua operazioni di compressione e riparazione su un database Microsoft Access.
@@ -76,7 +76,7 @@ namespace Trasferimenti2.Common
 
             bool result = SQLConfigDataSource(IntPtr.Zero, (int)fRequest.ODBC_ADD_DSN, dsn, att);
 
-            if (path != null && File.Exists(path) && tempfile != null && File.Exists(tempfile))
+            if (result && path != null && File.Exists(path) && tempfile != null && File.Exists(tempfile))
             {
                 try
                 {
@@ -88,6 +88,8 @@ namespace Trasferimenti2.Common
                 }
                 catch { result = false; try { File.Delete(tempfile); }catch { } }
             }
+            else if (tempfile != null)
+                try { File.Delete(tempfile); }catch { }
 
 
             return result;
@@ -98,76 +100,79 @@ namespace Trasferimenti2.Common
             OdbcConnection cn = new OdbcConnection(sorgconn);
             OdbcConnection cn2 = new OdbcConnection("Driver={Microsoft Access Driver (*.mdb)};Dbq=" + mdbdest);
 
-            cn.Open();
-            cn2.Open();
-
-            foreach (string tb in tabelle)
+            try
             {
-                if (tb == null) continue;
+                cn.Open();
+                cn2.Open();
 
-                OdbcCommand cm = new OdbcCommand(@"select * from " + tb, cn);
-
-                OdbcDataReader rd;
-
-                try
+                foreach (string tb in tabelle)
                 {
-                    rd = cm.ExecuteReader(CommandBehavior.KeyInfo);
+                    if (tb == null) continue;
 
-                }
-                catch { continue; }
+                    OdbcCommand cm = new OdbcCommand(@"select * from " + tb, cn);
 
-                DataTable schTable = rd.GetSchemaTable();
+                    OdbcDataReader rd;
 
-                rd.Close();
-
-                if (schTable.Rows.Count == 0) continue;
-                string cr = @"create table [" + tb + @"] (";
-
-                bool atleastone = false;
-
-                foreach (DataRow schRow in schTable.Rows)
-                {
-                    int tipo = (int)schRow["ProviderType"];
-
-                    string tipo97 = MDB97Types[tipo];
-
-                    string colName = schRow["ColumnName"].ToString();
-
-                    if (tipo97 == null) continue;
-
-                    cr += @"[" + colName + @"] ";
-                    cr += tipo97;
-
-                    if (tipo97 == MDB97Types[4] || tipo97 == MDB97Types[2] || tipo97 == MDB97Types[13] || tipo97 == MDB97Types[21])
+                    try
                     {
-                        cr += "(" + schRow["NumericPrecision"];
-                        cr += ") ";
+                        rd = cm.ExecuteReader(CommandBehavior.KeyInfo);
+
                     }
-                    else
-                        cr += @" ";
+                    catch { continue; }
 
-                    if (!(bool)schRow["AllowDBNull"])
-                        cr += @"NOT NULL ";
+                    DataTable schTable = rd.GetSchemaTable();
 
-                    cr += ",\n";
+                    rd.Close();
 
-                    atleastone = true;
+                    if (schTable.Rows.Count == 0) continue;
+                    string cr = @"create table [" + tb + @"] (";
+
+                    bool atleastone = false;
+
+                    foreach (DataRow schRow in schTable.Rows)
+                    {
+                        int tipo = (int)schRow["ProviderType"];
+
+                        string tipo97 = MDB97Types[tipo];
+
+                        string colName = schRow["ColumnName"].ToString();
+
+                        if (tipo97 == null) continue;
+
+                        cr += @"[" + colName + @"] ";
+                        cr += tipo97;
+
+                        if (tipo97 == MDB97Types[4] || tipo97 == MDB97Types[2] || tipo97 == MDB97Types[13] || tipo97 == MDB97Types[21])
+                        {
+                            cr += "(" + schRow["NumericPrecision"];
+                            cr += ") ";
+                        }
+                        else
+                            cr += @" ";
+
+                        if (!(bool)schRow["AllowDBNull"])
+                            cr += @"NOT NULL ";
+
+                        cr += ",\n";
+
+                        atleastone = true;
+                    }
+
+                    cr = cr.Trim().TrimEnd(',') + ")";
+
+                    if (atleastone)
+                    {
+                        cm = new OdbcCommand(cr, cn2);
+                        cm.ExecuteNonQuery();
+                    }
+
                 }
-
-                cr = cr.Trim().TrimEnd(',') + ")";
-
-                if (atleastone)
-                {
-                    cm = new OdbcCommand(cr, cn2);
-                    cm.ExecuteNonQuery();
-                }
-
             }
-
-
-
-            cn.Close();
-            cn2.Close();
+            finally
+            {
+                cn.Close();
+                cn2.Close();
+            }
 
 
         }
@@ -186,26 +191,30 @@ namespace Trasferimenti2.Common
             cn2 = new OdbcConnection("Driver={Microsoft Access Driver (*.mdb)};Dbq=" + mdbdest);
 
             cn2.Open();
-
-            for (int i = 0; i < query.Length; i++)
+            try
             {
-                string tb = null;
-                if (tabelle != null)
+                for (int i = 0; i < query.Length; i++)
                 {
-                    tb = tabelle[i];
-                    vars["TABELLA"] = tb;
+                    string tb = null;
+                    if (tabelle != null)
+                    {
+                        tb = tabelle[i];
+                        vars["TABELLA"] = tb;
+                    }
+                    Console.WriteLine("PrepDB: " + tb);
+
+                    string query2 = Utils._ParseVar(query[i], vars);
+                    Console.WriteLine(query2);
+
+                    System.Data.Odbc.OdbcCommand cm2 = new System.Data.Odbc.OdbcCommand(query2, cn2);
+                    cm2.ExecuteNonQuery();
                 }
-                Console.WriteLine("PrepDB: " + tb);
-
-                string query2 = Utils._ParseVar(query[i], vars);
-                Console.WriteLine(query2);
-
-                System.Data.Odbc.OdbcCommand cm2 = new System.Data.Odbc.OdbcCommand(query2, cn2);
-                cm2.ExecuteNonQuery();
             }
-
-            if (cn2 != null)
-                cn2.Close();
+            finally
+            {
+                if (cn2 != null)
+                    cn2.Close();
+            }
         }
 
     }

@@ -27,7 +27,7 @@ namespace Trasferimenti2.Common
 
 		private static SecurityOptions CreateOptions(string commonName)
 		{
-			return new SecurityOptions(SecureProtocol.Ssl3 | SecureProtocol.Tls1, null, ConnectionEnd.Client,
+			return new SecurityOptions(SecureProtocol.Tls1, null, ConnectionEnd.Client,
 				CredentialVerification.Auto, null, commonName, SecurityFlags.Default, SslAlgorithms.ALL, null);
 		}
 
@@ -314,7 +314,7 @@ namespace Trasferimenti2.Common
 			int l = nethelp._Ricevi(out Head, out t);
 
 			if (l == 0) {
-				Head.Rsp = Response.failed;
+				return Response.failed;
 			}
 			return Head.Rsp;
 		}
@@ -353,10 +353,8 @@ namespace Trasferimenti2.Common
 			if (System.Text.RegularExpressions.Regex.Match(ret, matching).Success)
 			{
 				info.lundin.Math.ExpressionParser ep = new info.lundin.Math.ExpressionParser();
-				string math = System.Text.RegularExpressions.Regex.Replace(ret, "^.*" + matching + ".*$", "${espr}");
-				math = ep.Parse(math, null).ToString();
-
-				ret = System.Text.RegularExpressions.Regex.Replace(ret, matching, math);
+				// ogni segnaposto prende il valore della sua espressione
+				ret = System.Text.RegularExpressions.Regex.Replace(ret, matching, m => ep.Parse(m.Groups["espr"].Value, null).ToString());
 			}
 			return ret;
 		}
@@ -386,6 +384,10 @@ namespace Trasferimenti2.Common
 
 			int l = hl._Ricevi(out Head, out arg);
 
+			if (l == 0)
+			{
+				return Response.failed;
+			}
 			if (Head.Rsp != Response.success)
 			{
 				return Head.Rsp;
@@ -398,23 +400,28 @@ namespace Trasferimenti2.Common
 			Head.Initialize();
 			Head.Rsp = Response.cont;
 
-			while ((l = fis.Read(buff, 0, buff.Length)) > 0)
+			try
 			{
-				if (progr != null)
+				while ((l = fis.Read(buff, 0, buff.Length)) > 0)
 				{
-					progr(l);
+					if (progr != null)
+					{
+						progr(l);
+					}
+					hl._Invia(Head, buff, 0, l);
 				}
-				hl._Invia(Head, buff, 0, l);
 			}
-
-			fis.Close();
+			finally
+			{
+				fis.Close();
+			}
 
 			Head.Initialize();
 			hl._Invia(Head, null);
 
 			l = hl._Ricevi(out Head, out arg);
 
-			return Head.Rsp;
+			return l == 0 ? Response.failed : Head.Rsp;
 		}
 		public static Response _RiceviFile(NetHelper hl, int filelen, string _DEST, ProgressoDelegate progr)
 		{
@@ -765,7 +772,7 @@ namespace Trasferimenti2.Common
 
 			if (buff != null)
 			{
-				System.Buffer.BlockCopy(buff, 0, bytes, start, count);
+				System.Buffer.BlockCopy(buff, 0, bytes, start, Math.Min(count, buff.Length));
 			}
 			else
 			{

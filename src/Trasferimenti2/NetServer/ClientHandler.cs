@@ -414,6 +414,7 @@ namespace Trasferimenti2.NetServer
 								h.Initialize();
 								h.Rsp = Response.failed;
 								helper._Invia(h, dbex);
+								break;
 							}
 
 							Debug.PrintMsg(_Message("Invio DB"));
@@ -573,7 +574,7 @@ namespace Trasferimenti2.NetServer
 							if(arg != null && arg.Length != 0)
 							{
 								string[] up = arg.Split('\n');
-								if(Settings.Server.Users.ContainsKey(up[0]))
+								if(up.Length == 2 && Settings.Server.Users.ContainsKey(up[0]))
 								{
 									((ClientConfig)Settings.Server.Users[up[0]])._PASSHASH = up[1];
 								}

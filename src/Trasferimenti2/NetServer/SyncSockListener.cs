@@ -120,9 +120,9 @@ Certificate cert = null;
 
 cert=Certificate.CreateFromPfxFile(Settings.Server.CertificatePfx, Settings.Server.CertificatePass);
 
-// secure the connection using TLS 1.0 or SSL 3.0, as a server.
+// secure the connection using TLS 1.0, as a server.
 SecurityOptions options = new SecurityOptions(
-   SecureProtocol.Ssl3 | SecureProtocol.Tls1,
+   SecureProtocol.Tls1,
       cert, 
       ConnectionEnd.Server, 
       CredentialVerification.None, 

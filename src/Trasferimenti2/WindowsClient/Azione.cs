@@ -17,7 +17,7 @@ namespace Trasferimenti2.WindowsClient
 	/// </summary>
 	public class Azione : System.Windows.Forms.Form
 	{
-		private System.Windows.Forms.ProgressBar progressBarAzione;
+		private BarraAzione progressBarAzione;
 		private System.Windows.Forms.Button btnUscita;
 		private System.Windows.Forms.RichTextBox richAzione;
 		private System.Windows.Forms.Button btnStart;
@@ -41,7 +41,7 @@ namespace Trasferimenti2.WindowsClient
 			this.btnStart = new System.Windows.Forms.Button();
 			this.richAzione = new TestoAzione();
 			this.btnUscita = new System.Windows.Forms.Button();
-			this.progressBarAzione = new System.Windows.Forms.ProgressBar();
+			this.progressBarAzione = new BarraAzione();
 			this.SuspendLayout();
 			// 
 			// btnStart
@@ -103,16 +103,28 @@ namespace Trasferimenti2.WindowsClient
 		}
 
 		/// <summary>
-		/// Il testo e' scritto dal thread del trasferimento e disegnato da quello della form:
-		/// le due cose non si sovrappongono.
+		/// Il testo e' scritto dal thread del trasferimento: lo si legge e lo si cambia sul thread
+		/// della form.
 		/// </summary>
 		class TestoAzione : System.Windows.Forms.RichTextBox {
 			public override string Text {
-				get { lock (this) return base.Text; }
-				set { lock (this) base.Text = value; }
+				get { return InvokeRequired ? (string)Invoke(new Func<string>(() => base.Text)) : base.Text; }
+				set { if (InvokeRequired) Invoke(new MethodInvoker(() => base.Text = value)); else base.Text = value; }
 			}
-			protected override void WndProc(ref Message m) {
-				lock (this) base.WndProc(ref m);
+		}
+
+		/// <summary>
+		/// La barra e' aggiornata dal thread del trasferimento: la si legge e la si cambia sul thread
+		/// della form.
+		/// </summary>
+		class BarraAzione : System.Windows.Forms.ProgressBar {
+			public new int Value {
+				get { return InvokeRequired ? (int)Invoke(new Func<int>(() => base.Value)) : base.Value; }
+				set { if (InvokeRequired) Invoke(new MethodInvoker(() => base.Value = value)); else base.Value = value; }
+			}
+			public new int Maximum {
+				get { return InvokeRequired ? (int)Invoke(new Func<int>(() => base.Maximum)) : base.Maximum; }
+				set { if (InvokeRequired) Invoke(new MethodInvoker(() => base.Maximum = value)); else base.Maximum = value; }
 			}
 		}
 
@@ -147,6 +159,7 @@ namespace Trasferimenti2.WindowsClient
 			if (Response.success != Utils.ClientLogin(nethelp, new delClientChiediInput(WinClient.ChiediInput))) {
 				richAzione.Text	+= "FALLITO\n";
 				// A null nethelp tells the caller that login failed, and the transfer is skipped.
+				nethelp.Close();
 				nethelp= null;
 				return;
 			}
@@ -206,6 +219,10 @@ namespace Trasferimenti2.WindowsClient
 		/// Blink della progressbar
 		/// </summary>
 		private void BlinkProgressBar(object sender, ElapsedEventArgs e) {
+			// un evento gia' in coda quando il timer si ferma non tocca piu' la barra
+			if (!((System.Timers.Timer)sender).Enabled) {
+				return;
+			}
 			if (progressBarAzione.Value != 0) {
 				progressBarAzione.Value	= 0;
 			}
@@ -220,9 +237,10 @@ namespace Trasferimenti2.WindowsClient
 		private void thAzioneStart() {
 			progressBarAzione.Value	= 0;
 
-			// Fires every 500 ms while enabled and toggles the bar between empty and full during
-			// steps with no measurable progress.
+			// Fires every 500 ms while enabled, on the form's thread, and toggles the bar between
+			// empty and full during steps with no measurable progress.
 			System.Timers.Timer	tm	= new System.Timers.Timer(500);
+			tm.SynchronizingObject	= this;
 			NetHelper	nethelp	= null;
 			string		msg	= null;
 
@@ -246,7 +264,7 @@ namespace Trasferimenti2.WindowsClient
 							richAzione.Text	+= "FALLITO\n" + msg;
 							// Aborting the current thread ends the run here, and the abort handler
 							// disconnects.
-							thAzione.Abort();
+							thAzione.Abort(Sql.MdbOperation.REPAIR_DB);
 						}
 						else {
 							richAzione.Text	+= "OK\n";
@@ -256,7 +274,7 @@ namespace Trasferimenti2.WindowsClient
 						richAzione.Text	+= "Compressione DB...";
 						if (!Sql.ElaboraMDB(Settings.Client._SORG, Sql.MdbOperation.COMPACT_DB)) {
 							richAzione.Text	+= "FALLITO\n" + msg;
-							thAzione.Abort();
+							thAzione.Abort(Sql.MdbOperation.COMPACT_DB);
 						}
 						else {
 							richAzione.Text	+= "OK\n";
@@ -346,10 +364,17 @@ namespace Trasferimenti2.WindowsClient
 				}
 				#endregion
 			}
-			((Button)btnStart).Enabled	= false;
+			Invoke(new MethodInvoker(() => ((Button)btnStart).Enabled	= false));
 			}
-			catch (System.Threading.ThreadAbortException) {
-				// The timer is stopped here because an abort never reaches the final cleanup.
+			catch (System.Threading.ThreadAbortException ex) {
+				// The thread's own abort, after a failed repair or compaction, carries the
+				// operation and is reset here: the disconnect below completes, and the lines after
+				// this catch reset the buttons.
+				if (ex.ExceptionState != null) {
+					Thread.ResetAbort();
+				}
+				// The timer is stopped here because an abort from Annulla never reaches the final
+				// cleanup.
 				tm.Enabled	= false;
 				try {
 					if (nethelp != null) {
@@ -362,11 +387,13 @@ namespace Trasferimenti2.WindowsClient
 			catch (Exception ex) {
 				richAzione.Text	+= "ERRORE:\n" + ex + "\n";
 			}
-			// A ThreadAbortException is raised again at the end of its catch block, so these lines
-			// are skipped after a cancel. BtnStartClick resets the buttons in that case.
+			// A ThreadAbortException from Annulla is raised again at the end of its catch block, so
+			// these lines are skipped after a cancel. BtnStartClick resets the buttons in that case.
 			tm.Enabled	= false;
-			((Button)btnStart).Text		= "Start";
-			btnUscita.Enabled	= true;
+			Invoke(new MethodInvoker(delegate {
+				((Button)btnStart).Text		= "Start";
+				btnUscita.Enabled	= true;
+			}));
 		}
 	}
 }

@@ -31,9 +31,19 @@ namespace Trasferimenti2.WindowsClient
 			InitializeComponent();
 
 			t.AutoReset = true;
+			t.SynchronizingObject = this;
 			t.Elapsed += new ElapsedEventHandler(capsBlink);
 			t.Enabled = false;
 			Application.Idle += new EventHandler(this.OnIdle);
+		}
+		
+		protected override void Dispose(bool disposing) {
+			// Application.Idle e' statico: senza questo terrebbe in vita la form e il suo timer
+			if (disposing) {
+				Application.Idle -= new EventHandler(this.OnIdle);
+				t.Dispose();
+			}
+			base.Dispose(disposing);
 		}
 		
 		
@@ -176,7 +186,7 @@ namespace Trasferimenti2.WindowsClient
 		}
 		
 		/// <summary>
-		/// At 500 ms per toggle, this gives one on/off cycle per second.
+		/// At 500 ms per toggle, this gives one on/off cycle per second, on the form's thread.
 		/// </summary>
 		void capsBlink(object sender, ElapsedEventArgs e) {
 			this.lblCaps.Visible = !this.lblCaps.Visible;

@@ -35,6 +35,14 @@ namespace Trasferimenti2.WindowsClient
 			InitializeComponent();
 		}
 		
+		protected override void Dispose(bool disposing) {
+			// il timer di Rinfresca si ferma con la form
+			if (disposing) {
+				t.Dispose();
+			}
+			base.Dispose(disposing);
+		}
+		
 		
 		/// <summary>
 		/// This method is required for Windows Forms designer support. Do not change
@@ -187,13 +195,15 @@ namespace Trasferimenti2.WindowsClient
 			
 			if (!Login(Shared.Client._USER, null)) {
 				this.Close();
+				return;
 			}
 
 			this.Visible = true;
 			this.TopMost = true;
 			
 			// The refresh handler is attached only after a successful login; it then runs every
-			// 100 ms as well as on activation.
+			// 100 ms, on the form's thread, as well as on activation.
+			t.SynchronizingObject = this;
 			t.Elapsed += new ElapsedEventHandler(Rinfresca);
 			t.Enabled = true;
 		}
@@ -247,6 +257,7 @@ namespace Trasferimenti2.WindowsClient
 				}
 			}
 			
+			ui.Dispose();
 			return t;
 		}
 

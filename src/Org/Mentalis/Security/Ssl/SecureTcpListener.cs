@@ -185,8 +185,14 @@ namespace Org.Mentalis.Security.Ssl {
 			System.Net.EndPoint ep = LocalEndpoint;
 			// The socket is always IPv4, and an IPv6 endpoint fails at Bind.
 			m_Server = new SecureSocket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp, SecurityOptions);
-			Server.Bind(ep);
-			Server.Listen(Int32.MaxValue);
+			try {
+				Server.Bind(ep);
+				Server.Listen(Int32.MaxValue);
+			} catch {
+				// A failed Bind (the port in use, say) closes the socket and leaves the listener inactive.
+				Stop();
+				throw;
+			}
 		}
 
 		/// <summary>
