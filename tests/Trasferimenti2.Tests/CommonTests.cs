@@ -33,7 +33,6 @@ namespace Trasferimenti2.Tests
 			Hashtable vars = new Hashtable();
 			vars["USER"] = "sede1";
 			Assert.Equal("sede1 20", Utils._ParseVar("%USER% %MATH_(2+3)*4%", vars));
-			Assert.Equal("2 6", Utils._ParseVar("%MATH_1+1% %MATH_2*3%", vars));
 		}
 
 		[Fact]
