@@ -70,8 +70,7 @@ namespace Trasferimenti2.Tests
 			if (nuovo)
 				File.Delete(Settings.Server.SettingsFile);
 			Programma s = new Programma("-server", "-port", porta.ToString());
-			for (int i = 0; i < 100 && !s.Output.Contains("Waiting for a connection"); i++)
-				Thread.Sleep(100);
+			s.Attendi("Waiting for a connection");
 			return s;
 		}
 
@@ -83,9 +82,17 @@ namespace Trasferimenti2.Tests
 		{
 			Programma p = new Programma(Console(porta, "admin", "\"\""));
 			p.P.StandardInput.Write("rset MaxConnPerAddr\n1\n");
-			for (int i = 0; i < 100 && !p.Output.Contains("MaxConnPerAddr 1"); i++)
-				Thread.Sleep(100);
+			p.Attendi("MaxConnPerAddr 1");
 			return p;
+		}
+
+		/// <summary>
+		/// Attende, al piu' 10 secondi, che l'output contenga il testo.
+		/// </summary>
+		void Attendi(string testo)
+		{
+			for (int i = 0; i < 100 && !Output.Contains(testo); i++)
+				Thread.Sleep(100);
 		}
 
 		/// <summary>

@@ -103,13 +103,20 @@ namespace Trasferimenti2.WindowsClient
 		}
 
 		/// <summary>
+		/// Esegue f sul thread che ha creato il controllo c.
+		/// </summary>
+		static T SulThread<T>(Control c, Func<T> f) {
+			return c.InvokeRequired ? (T)c.Invoke(f) : f();
+		}
+
+		/// <summary>
 		/// Il testo e' scritto dal thread del trasferimento: lo si legge e lo si cambia sul thread
 		/// della form.
 		/// </summary>
 		class TestoAzione : System.Windows.Forms.RichTextBox {
 			public override string Text {
-				get { return InvokeRequired ? (string)Invoke(new Func<string>(() => base.Text)) : base.Text; }
-				set { if (InvokeRequired) Invoke(new MethodInvoker(() => base.Text = value)); else base.Text = value; }
+				get { return SulThread(this, () => base.Text); }
+				set { SulThread(this, () => base.Text = value); }
 			}
 		}
 
@@ -119,12 +126,12 @@ namespace Trasferimenti2.WindowsClient
 		/// </summary>
 		class BarraAzione : System.Windows.Forms.ProgressBar {
 			public new int Value {
-				get { return InvokeRequired ? (int)Invoke(new Func<int>(() => base.Value)) : base.Value; }
-				set { if (InvokeRequired) Invoke(new MethodInvoker(() => base.Value = value)); else base.Value = value; }
+				get { return SulThread(this, () => base.Value); }
+				set { SulThread(this, () => base.Value = value); }
 			}
 			public new int Maximum {
-				get { return InvokeRequired ? (int)Invoke(new Func<int>(() => base.Maximum)) : base.Maximum; }
-				set { if (InvokeRequired) Invoke(new MethodInvoker(() => base.Maximum = value)); else base.Maximum = value; }
+				get { return SulThread(this, () => base.Maximum); }
+				set { SulThread(this, () => base.Maximum = value); }
 			}
 		}
 
