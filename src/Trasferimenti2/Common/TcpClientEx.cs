@@ -636,12 +636,12 @@ namespace Trasferimenti2.Common
 									{
 										if (op != null)
 										{
-											OdbcConn sockconn = null;
+											OdbcConn sorgconn = null;
 											if (op.SORGNAME != null)
 											{
-												sockconn = (OdbcConn)Settings.Server.DbConn[op.SORGNAME];
+												sorgconn = (OdbcConn)Settings.Server.DbConn[op.SORGNAME];
 											}
-											Sql.OdbcNonQuery(clicfg._USER, new string[] { op.SQL }, new string[] { op.TABELLA }, sockconn, tmp);
+											Sql.OdbcNonQuery(clicfg._USER, new string[] { op.SQL }, new string[] { op.TABELLA }, sorgconn, tmp);
 										}
 									}
 								}
