@@ -249,7 +249,7 @@ namespace Trasferimenti2
                         IntPtr frmHdl = pl[other].MainWindowHandle;
 
                         if (MainClass.IsIconic(frmHdl))
-                            MainClass.ShowWindowAsync(frmHdl, 9 /* SW_RESTORE */);
+                            MainClass.ShowWindowAsync(frmHdl, SW_RESTORE);
 
                         MainClass.SetForegroundWindow(frmHdl);
 

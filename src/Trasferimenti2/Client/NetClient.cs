@@ -353,7 +353,7 @@ namespace Trasferimenti2.Client
                                 {
                                     // Only the SHA1 hash of the new password is sent, never the
                                     // plain text.
-                                    nethelp._Invia(new Header(_cmd_, 0), utente + "\n" + Utils._get_string_SHA1(passnew));
+                                    nethelp._Invia(new Header(_cmd_, Rsp.NULL), utente + "\n" + Utils._get_string_SHA1(passnew));
                                     nethelp._Ricevi(out header, out output);
                                 }
                                 else
@@ -430,7 +430,7 @@ namespace Trasferimenti2.Client
                                         // Fields are sent in a fixed order separated by newlines:
                                         // user, hash, type, label, admin, active. None of them may
                                         // contain '\n'.
-                                        nethelp._Invia(new Header(_cmd_, 0), utente + "\n" + passnew + "\n" + type + "\n" + label + "\n" + admin + "\n" + active);
+                                        nethelp._Invia(new Header(_cmd_, Rsp.NULL), utente + "\n" + passnew + "\n" + type + "\n" + label + "\n" + admin + "\n" + active);
                                         nethelp._Ricevi(out header, out output);
                                     }
                                     else
@@ -453,7 +453,7 @@ namespace Trasferimenti2.Client
                                 }
                                 if (utente != null && utente.Length != 0)
                                 {
-                                    nethelp._Invia(new Header(_cmd_, 0), utente);
+                                    nethelp._Invia(new Header(_cmd_, Rsp.NULL), utente);
                                     nethelp._Ricevi(out header, out output);
                                 }
                             }
@@ -472,7 +472,7 @@ namespace Trasferimenti2.Client
                                     connstr = Console.ReadLine();
                                     if (connstr.Length != 0)
                                     {
-                                        nethelp._Invia(new Header(_cmd_, 0), conn + Set.All._SepToSend + connstr);
+                                        nethelp._Invia(new Header(_cmd_, Rsp.NULL), conn + Set.All._SepToSend + connstr);
                                         nethelp._Ricevi(out header, out output);
                                     }
                                 }
@@ -512,7 +512,7 @@ namespace Trasferimenti2.Client
                                         {
                                             Console.Write("Tabella: ");
                                             table = Console.ReadLine();
-                                            nethelp._Invia(new Header(_cmd_, 0), op + "\n" + ind + "\n" + conn + "\n" + query + "\n" + table);
+                                            nethelp._Invia(new Header(_cmd_, Rsp.NULL), op + "\n" + ind + "\n" + conn + "\n" + query + "\n" + table);
                                             nethelp._Ricevi(out header, out output);
                                         }
                                     }
@@ -542,7 +542,7 @@ namespace Trasferimenti2.Client
                                     // one silently skips the request.
                                     if (ind >= 0)
                                     {
-                                        nethelp._Invia(new Header(_cmd_, 0), op + "\n" + ind);
+                                        nethelp._Invia(new Header(_cmd_, Rsp.NULL), op + "\n" + ind);
                                         nethelp._Ricevi(out header, out output);
                                     }
                                 }
@@ -557,7 +557,7 @@ namespace Trasferimenti2.Client
                                 }
                                 if (op.Length != 0)
                                 {
-                                    nethelp._Invia(new Header(_cmd_, 0), op);
+                                    nethelp._Invia(new Header(_cmd_, Rsp.NULL), op);
                                     nethelp._Ricevi(out header, out output);
                                 }
                             }
@@ -586,7 +586,7 @@ namespace Trasferimenti2.Client
                                     type = Console.ReadLine();
                                     if (type.Length != 0)
                                     {
-                                        nethelp._Invia(new Header(_cmd_, 0), group + "\n" + ind + "\n" + type);
+                                        nethelp._Invia(new Header(_cmd_, Rsp.NULL), group + "\n" + ind + "\n" + type);
                                         nethelp._Ricevi(out header, out output);
                                     }
                                 }
@@ -613,7 +613,7 @@ namespace Trasferimenti2.Client
                                     }
                                     if (ind >= 0)
                                     {
-                                        nethelp._Invia(new Header(_cmd_, 0), group + "\n" + ind);
+                                        nethelp._Invia(new Header(_cmd_, Rsp.NULL), group + "\n" + ind);
                                         nethelp._Ricevi(out header, out output);
                                     }
                                 }
@@ -628,7 +628,7 @@ namespace Trasferimenti2.Client
                                 }
                                 if (group.Length != 0)
                                 {
-                                    nethelp._Invia(new Header(_cmd_, 0), group);
+                                    nethelp._Invia(new Header(_cmd_, Rsp.NULL), group);
                                     nethelp._Ricevi(out header, out output);
                                 }
                             }

@@ -135,7 +135,7 @@ namespace Trasferimenti2.NetServer
 			helpstr = "";
 			foreach(string s in Enum.GetNames(typeof(Command)))
 			{
-				if((byte)((Command)Enum.Parse(typeof(Command), s)) == 0)
+				if((Command)Enum.Parse(typeof(Command), s) == Command.NULL)
 					continue;
 				string desc = Utils._EnumDescr((Command)Enum.Parse(typeof(Command), s));
 				
@@ -150,7 +150,7 @@ namespace Trasferimenti2.NetServer
 			helpstr = "\nRisposte:\n";
 			foreach(string s in Enum.GetNames(typeof(Response)))
 			{
-				if((byte)((Response)Enum.Parse(typeof(Response), s)) == 0)
+				if((Response)Enum.Parse(typeof(Response), s) == Response.NULL)
 					continue;
 
 				helpstr += s + "\t" +
