@@ -206,9 +206,7 @@ namespace Trasferimenti2
                     ((
                         confronta(val, Args.winclient) ||
                         confronta(val, Args.uninstall) || confronta(val, Args.runservice)
-                     ) && (file != null || port != null || host != null || user != null || pass != null)) ||
-
-                    pre != null
+                     ) && (file != null || port != null || host != null || user != null || pass != null))
                    )
                 {
                     erroreargs();

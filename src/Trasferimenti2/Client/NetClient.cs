@@ -58,7 +58,7 @@ namespace Trasferimenti2.Client
 						_ch_ = Gui.Read();
 						// The loop stops at a newline. Characters past _MaxUserChar are read but
 						// not kept, so they do not reach the next prompt.
-						if(_ch_ == (int)Environment.NewLine[0]) {
+						if(_ch_ == Environment.NewLine[0]) {
 							// Consumes the rest of the newline sequence, e.g. the '\n' after '\r'
 							// on Windows, so the next prompt does not start with a stray
 							// character.
@@ -94,7 +94,7 @@ namespace Trasferimenti2.Client
 				// Only the first character of Environment.NewLine ends input. With line input off,
 				// "\r\n" may arrive as a lone '\r', and any trailing '\n' is left for the next
 				// read.
-				if(_ch_ == (int)Environment.NewLine[0])
+				if(_ch_ == Environment.NewLine[0])
 					break;
 				// The count is checked before the character is appended. With a limit of N, at
 				// most N characters are kept, as _PASS keeps them; keys past it are read up to
@@ -686,7 +686,7 @@ namespace Trasferimenti2.Client
                                 nethelp._Invia(header, args);
                                 // The quit command is sent before the loop exits, and no reply is
                                 // awaited.
-                                if (_cmd_ == Cmd.quit || _cmd_ == Cmd.quit)
+                                if (_cmd_ == Cmd.quit)
                                 {
                                     Gui.WriteLine("Uscita");
                                     break;
@@ -718,7 +718,7 @@ namespace Trasferimenti2.Client
                                     }
                                 }
                                 // Everything was already printed inside the loop, so clearing
-                                // output keeps line 647 from printing it twice.
+                                // output keeps the check below from printing it twice.
                                 output = null;
                             }
                             if (output != null && output.Length!=0)

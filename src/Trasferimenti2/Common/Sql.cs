@@ -187,8 +187,7 @@ namespace Trasferimenti2.Common
             if (user != null)
                 vars.Add("USER", user);
 
-            OdbcConnection cn2 = null;
-            cn2 = new OdbcConnection("Driver={Microsoft Access Driver (*.mdb)};Dbq=" + mdbdest);
+            OdbcConnection cn2 = new OdbcConnection("Driver={Microsoft Access Driver (*.mdb)};Dbq=" + mdbdest);
 
             cn2.Open();
             try

@@ -164,7 +164,7 @@ namespace Trasferimenti2.Common
 				this._Invia(Head, bytes, 0, bytes.Length);
 				return;
 			}
-			this._Invia(Head, (byte[])null, 0, 0);
+			this._Invia(Head, null, 0, 0);
 		}
 
 
@@ -289,7 +289,6 @@ namespace Trasferimenti2.Common
 		{
 			nethelp._Invia(new Header(Command.close, Response.NULL), null);
 			nethelp.Close();
-			nethelp = null;
 		}
 		public static Response ClientLogin(NetHelper nethelp, delClientChiediInput ChiediInput)
 		{
@@ -574,10 +573,9 @@ namespace Trasferimenti2.Common
 		{
 			string dbpath = null;
 			ex = null;
-			PrepDB func = null;
 			try
 			{
-				func = new PrepDB(user, cli, out dbpath);
+				new PrepDB(user, cli, out dbpath);
 			}
 			catch (Exception e)
 			{
@@ -717,7 +715,7 @@ namespace Trasferimenti2.Common
 
 			if (!Enum.IsDefined(EnumType, f))
 			{
-				return Base.NULL;;
+				return Base.NULL;
 			}
 			return (Enum)Enum.Parse(EnumType, f);
 		}
@@ -783,13 +781,12 @@ namespace Trasferimenti2.Common
 
 		public static int _Ricevi_Raw(NetHelper s, out Header head, out byte[] bytes)
 		{
-			int cont = -1;
+			int cont = 0;
 			int di = 50;
 			bytes = null;
 			head = null;
 			byte[] headbuff = new byte[Settings.All._TcpHeaderSize];
 
-			cont = 0;
 			do
 			{
 				int transto = s._ReceiveTimeout;
@@ -837,13 +834,11 @@ namespace Trasferimenti2.Common
 
 		public static string _get_string_SHA1(string data)
 		{
-			string ret = Convert.ToBase64String(Utils._get_bytes_SHA1(data));
-			return ret;
+			return Convert.ToBase64String(Utils._get_bytes_SHA1(data));
 		}
 		public static string _get_string_SHA1(byte[] data)
 		{
-			string ret = Convert.ToBase64String(Utils._get_bytes_SHA1(data));
-			return ret;
+			return Convert.ToBase64String(Utils._get_bytes_SHA1(data));
 		}
 		public static byte[] _get_bytes_SHA1(string data)
 		{

@@ -101,7 +101,7 @@ namespace Trasferimenti2.NetServer
 			{
 				tim = new System.Timers.Timer(Settings.All._PingInterval);
 				tim.Elapsed += new System.Timers.ElapsedEventHandler(_Ping);
-				tim.Enabled = tim.AutoReset = true;
+				tim.AutoReset = true;
 				tim.Enabled = true;
 			}
 		}
@@ -118,8 +118,7 @@ namespace Trasferimenti2.NetServer
 		System.Timers.Timer tim = null;
 		private void _Ping(object sender, System.Timers.ElapsedEventArgs e)
 		{
-			Response r = Response.NULL;
-			helper._Invia(new Header(Command.ping, r), null);
+			helper._Invia(new Header(Command.ping, Response.NULL), null);
 		}
 
 		private void ShowHelp()

@@ -116,9 +116,7 @@ namespace Trasferimenti2.NetServer {
 			ClientTask.Start();
 
 //create a certificate
-Certificate cert = null;
-
-cert=Certificate.CreateFromPfxFile(Settings.Server.CertificatePfx, Settings.Server.CertificatePass);
+Certificate cert=Certificate.CreateFromPfxFile(Settings.Server.CertificatePfx, Settings.Server.CertificatePass);
 
 // secure the connection using TLS 1.0, as a server.
 SecurityOptions options = new SecurityOptions(

@@ -371,7 +371,7 @@ namespace Trasferimenti2.WindowsClient
 				}
 				#endregion
 			}
-			Invoke(new MethodInvoker(() => ((Button)btnStart).Enabled	= false));
+			Invoke(new MethodInvoker(() => btnStart.Enabled	= false));
 			}
 			catch (System.Threading.ThreadAbortException ex) {
 				// The thread's own abort, after a failed repair or compaction, carries the
@@ -398,7 +398,7 @@ namespace Trasferimenti2.WindowsClient
 			// these lines are skipped after a cancel. BtnStartClick resets the buttons in that case.
 			tm.Enabled	= false;
 			Invoke(new MethodInvoker(delegate {
-				((Button)btnStart).Text		= "Start";
+				btnStart.Text		= "Start";
 				btnUscita.Enabled	= true;
 			}));
 		}
